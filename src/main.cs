@@ -176,6 +176,8 @@ namespace AdvancedMod
             {
                 indexes.Add(i);
             }
+            KnuthShuffle(indexes);
+            choices.AddRange(indexes.Take(targets));
             return choices;
         }
 
