@@ -1938,7 +1938,7 @@ namespace AdvancedMod
                                 if (BattleSystem.instance.CastSkills[i].skill.ExtendedFind("Skill_Extended_B_S3_Boss_Pope_P_0_2", true) != null)
                                 {
                                     BattleSystem.instance.ActWindow.CastingWaste(BattleSystem.instance.CastSkills[i].skill);
-                                    BattleSystem.instance.CastSkills.RemoveAt(i);
+                                    BattleSystem.instance.CastSkills.RemoveAt(i--);
                                 }
                             }
                         }

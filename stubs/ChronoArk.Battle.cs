@@ -531,8 +531,11 @@ public class BattleTeam
 
 public class BattleActWindow
 {
+    public List<Skill> Wasted = new List<Skill>();
+
     public void CastingWaste(Skill skill)
     {
+        Wasted.Add(skill);
     }
 }
 
