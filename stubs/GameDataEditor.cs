@@ -2,6 +2,7 @@
 // JSON, its Json reader and writer (handed on to Newtonsoft.Json), the item keys, and the data
 // classes that read their entry from the loaded data.
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -35,7 +36,7 @@ namespace GameDataEditor
     {
         public static object Deserialize(string json)
         {
-            return ToObject(JToken.Parse(json));
+            return ToObject(JToken.ReadFrom(new JsonTextReader(new StringReader(json)) { DateParseHandling = DateParseHandling.None }));
         }
 
         public static string Serialize(object obj)
