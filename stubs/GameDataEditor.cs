@@ -20,14 +20,9 @@ namespace GameDataEditor
             return DataDictionary != null;
         }
 
-        internal static Dictionary<string, object> Entry(string key)
-        {
-            return key != null && DataDictionary.TryGetValue(key, out object entry) ? entry as Dictionary<string, object> : null;
-        }
-
         internal static T Field<T>(string key, string field)
         {
-            Dictionary<string, object> entry = Entry(key);
+            Dictionary<string, object> entry = key != null && DataDictionary.TryGetValue(key, out object found) ? found as Dictionary<string, object> : null;
             return entry != null && entry.TryGetValue(field, out object value) && value != null ? (T)System.Convert.ChangeType(value, typeof(T)) : default(T);
         }
     }
