@@ -134,6 +134,10 @@ public class P_King : Buff
     public override void FixedUpdate()
     {
         base.FixedUpdate();
+        if (MainAI == null)
+        {
+            MainAI = (BChar as BattleEnemy).Ai as Ai_King;
+        }
     }
 
     public void HPChange()

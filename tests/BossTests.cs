@@ -253,7 +253,7 @@ namespace AdvancedMod.Tests
             king.Info.Hp = 601;
             king.BuffAdd("B_S4_KingWait_C", king, false);
             P_King p = Buff<P_King>(king, "P_King");
-            p.MainAI = (Ai_King)king.Ai;
+            p.FixedUpdate();
             p.HPChange();
             Assert.Equal(601, king.HP);
             king.Info.Hp = 600;
