@@ -851,6 +851,7 @@ namespace AdvancedMod
                 if (__instance.BChar.Skills.Count == 0)
                 {
                     __result = null;
+                    return false;
                 }
                 __result = __instance.SkillRandomSelect(__instance.BChar.Skills);
                 return false;
@@ -921,7 +922,7 @@ namespace AdvancedMod
                     }
                     else
                     {
-                        __result = __instance.SkillSelect(ActionCount);
+                        return true;
                     }
                 }
                 return false;
@@ -1040,7 +1041,7 @@ namespace AdvancedMod
                         return false;
                     }
                 }
-                return false;
+                return true;
             }
         }
 

@@ -79,6 +79,8 @@ namespace AdvancedMod.Tests
             B.TurnNum = 4;
             Enemy("c");
             Assert.Same(s[0], ai.SkillSelect(0));
+            s.Clear();
+            Assert.Null(ai.SkillSelect(0));
         }
 
         [Fact]
@@ -91,6 +93,7 @@ namespace AdvancedMod.Tests
             Assert.Equal(new[] { s[1], s[0], s[0] }, new[] { 0, 1, 2 }.Select(ai.SkillSelect).ToArray());
             B.TurnNum = 2;
             Assert.Same(s[2], ai.SkillSelect(0));
+            Assert.Contains(ai.SkillSelect(3), s);
             Plugin.Load(2);
             s.RemoveRange(1, 2);
             Assert.Same(s[0], ai.SkillSelect(0));
@@ -121,6 +124,8 @@ namespace AdvancedMod.Tests
             Assert.Equal(new[] { s[1], s[2], s[3], s[1] }, new[] { 0, 0, 0, 0 }.Select(ai.SkillSelect).ToArray());
             ai.BChar.Info.Hp = 70;
             Assert.Equal(new[] { s[0], s[2], s[3], s[0] }, new[] { 0, 1, 0, 0 }.Select(ai.SkillSelect).ToArray());
+            ai.Turn = 0;
+            Assert.Contains(ai.SkillSelect(1), s);
         }
 
         [Theory]
