@@ -879,7 +879,7 @@ namespace AdvancedMod
         }
 
         [HarmonyPatch(typeof(Skill_Extended))]
-        private class JokerDesc_Patch
+        private class CristineDesc_Patch
         {
             [HarmonyPatch(nameof(Skill_Extended.DescExtended))]
             [HarmonyPostfix]
@@ -930,7 +930,7 @@ namespace AdvancedMod
         }
 
         [HarmonyPatch(typeof(Ai_TheLight))]
-        private class LightPatch2
+        private class LightPatch
         {
             [HarmonyPatch(nameof(Ai_TheLight.SkillSelect))]
             [HarmonyPrefix]
@@ -1268,7 +1268,7 @@ namespace AdvancedMod
         }
 
         [HarmonyPatch(typeof(BattleTeam), "MyTurn")]
-        private class AvarageLifeLinkMaxHpPatch
+        private class AverageLifeLinkMaxHpPatch
         {
             private static void Postfix()
             { 
@@ -1323,7 +1323,7 @@ namespace AdvancedMod
             }
         }
 
-        private class SactuaryGolemAIPatch
+        private class SanctuaryGolemAIPatch
         {
             private static int SanctuaryGolemSpeed(int actionCount, int totalActionNumber)
             {
@@ -1356,7 +1356,7 @@ namespace AdvancedMod
 
                 [HarmonyPatch("SpeedChange")]
                 [HarmonyPrefix]
-                private static bool SpeedChangetPrefix(ref int __result, Skill skill, int ActionCount, int OriginSpeed, AI_S4_Golem __instance)
+                private static bool SpeedChangePrefix(ref int __result, Skill skill, int ActionCount, int OriginSpeed, AI_S4_Golem __instance)
                 {
                     if (advancedLevel.Value <= 3)
                     {
@@ -1384,7 +1384,7 @@ namespace AdvancedMod
 
                 [HarmonyPatch("SpeedChange")]
                 [HarmonyPrefix]
-                private static bool SpeedChangetPrefix(ref int __result, Skill skill, int ActionCount, int OriginSpeed, AI_S4_Golem2 __instance)
+                private static bool SpeedChangePrefix(ref int __result, Skill skill, int ActionCount, int OriginSpeed, AI_S4_Golem2 __instance)
                 {
                     if (advancedLevel.Value <= 3)
                     {
@@ -1397,7 +1397,7 @@ namespace AdvancedMod
         }
 
         [HarmonyPatch(typeof(AI_S4_Summoner))]
-        private class SactuarySummonerAIPatch
+        private class SanctuarySummonerAIPatch
         {
             [HarmonyPatch("SkillSelect")]
             [HarmonyPrefix]
@@ -1986,7 +1986,7 @@ namespace AdvancedMod
         {
             [HarmonyPatch("Reroll")]
             [HarmonyTranspiler]
-            private static IEnumerable<CodeInstruction> SomePatch(IEnumerable<CodeInstruction> ins)
+            private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> ins)
             {
                 List<CodeInstruction> r = ins.ToList();
                 if (advancedLevel.Value >= 15)
@@ -2002,7 +2002,7 @@ namespace AdvancedMod
         {
             [HarmonyPatch("init")]
             [HarmonyTranspiler]
-            private static IEnumerable<CodeInstruction> SomePatch(IEnumerable<CodeInstruction> ins)
+            private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> ins)
             {
                 List<CodeInstruction> r = ins.ToList();
                 if (advancedLevel.Value >= 9)
@@ -2137,7 +2137,7 @@ namespace AdvancedMod
         }
 
         [HarmonyPatch(typeof(Buff))]
-        private class BuffPatch1
+        private class BuffInitPatch
         {
             [HarmonyPatch(typeof(Buff), "Init")]
             [HarmonyPostfix]
@@ -2163,7 +2163,7 @@ namespace AdvancedMod
         }
 
         [HarmonyPatch(typeof(Scrolls.Scroll_Quick_Buff))]
-        private class SQPatc
+        private class ScrollQuickPatch
         {
             [HarmonyPatch("Init")]
             [HarmonyPrefix]
@@ -2180,7 +2180,7 @@ namespace AdvancedMod
         {
             [HarmonyPatch(nameof(B_MBoss2_1_P.FixedUpdate))]
             [HarmonyPrefix]
-            private static bool Prefix1(B_MBoss2_1_P __instance)
+            private static bool FixedUpdatePrefix(B_MBoss2_1_P __instance)
             {
                 if (advancedLevel.Value < 6)
                 {
@@ -2206,7 +2206,7 @@ namespace AdvancedMod
 
             [HarmonyPatch(nameof(B_MBoss2_1_P.Turn))]
             [HarmonyPrefix]
-            private static bool Prefix2()
+            private static bool TurnPrefix()
             {
                 if (advancedLevel.Value < 6)
                 {
