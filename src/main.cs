@@ -89,55 +89,55 @@ namespace AdvancedMod
             return tier;
         }
 
-        private static void getRewards(List<ItemBase> i, int a0, int a1, int a2, int a3, int a4, int a5, int a6, int a7, int a8, int a9, int a10, int a11, int gold)
+        private static void getRewards(List<ItemBase> items, int a0, int a1, int a2, int a3, int a4, int a5, int a6, int a7, int a8, int a9, int a10, int a11, int gold)
         {
             int r = UnityEngine.Random.Range(1, 201);
             Debug.Log(string.Format("随机数是{0}", r));
             if (r >= a0 && r < a1)
             {
-                i.Add(ItemBase.GetItem(PlayData.GetEquipRandom(4)));
+                items.Add(ItemBase.GetItem(PlayData.GetEquipRandom(4)));
             }
             else if (r >= a1 && r < a2)
             {
-                i.Add(ItemBase.GetItem(PlayData.GetEquipRandom(3)));
+                items.Add(ItemBase.GetItem(PlayData.GetEquipRandom(3)));
             }
             else if (r >= a2 && r < a3)
             {
-                i.Add(ItemBase.GetItem(PlayData.GetEquipRandom(2)));
+                items.Add(ItemBase.GetItem(PlayData.GetEquipRandom(2)));
             }
             else if (r >= a3 && r < a4)
             {
-                i.Add(ItemBase.GetItem(PlayData.GetEquipRandom(1)));
+                items.Add(ItemBase.GetItem(PlayData.GetEquipRandom(1)));
             }
             else if (r >= a4 && r < a5)
             {
-                ItemBase item6 = ItemBase.GetItem(PlayData.GetEquipRandom(1));
-                (item6 as Item_Equip).Curse = EquipCurse.RandomCurse(item6 as Item_Equip);
-                i.Add(item6);
+                ItemBase item = ItemBase.GetItem(PlayData.GetEquipRandom(1));
+                (item as Item_Equip).Curse = EquipCurse.RandomCurse(item as Item_Equip);
+                items.Add(item);
             }
             else if (r >= a5 && r < a6)
             {
-                i.Add(ItemBase.GetItem(PlayData.GetEquipRandom(0)));
+                items.Add(ItemBase.GetItem(PlayData.GetEquipRandom(0)));
             }
             else if (r >= a6 && r < a7)
             {
-                i.Add(ItemBase.GetItem(GDEItemKeys.Item_Scroll_Scroll_Item));
+                items.Add(ItemBase.GetItem(GDEItemKeys.Item_Scroll_Scroll_Item));
             }
             else if (r >= a7 && r < a8)
             {
-                i.Add(ItemBase.GetItem(GDEItemKeys.Item_Consume_Herb));
+                items.Add(ItemBase.GetItem(GDEItemKeys.Item_Consume_Herb));
             }
             else if (r >= a8 && r < a9)
             {
-                i.Add(ItemBase.GetItem(GDEItemKeys.Item_Consume_SodaWater));
+                items.Add(ItemBase.GetItem(GDEItemKeys.Item_Consume_SodaWater));
             }
             else if (r >= a9 && r < a10)
             {
-                i.Add(ItemBase.GetItem(GDEItemKeys.Item_Consume_SmallBarrierMachine));
+                items.Add(ItemBase.GetItem(GDEItemKeys.Item_Consume_SmallBarrierMachine));
             }
             else if (r >= a10 && r < a11)
             {
-                i.Add(ItemBase.GetItem(GDEItemKeys.Item_Misc_Gold, gold));
+                items.Add(ItemBase.GetItem(GDEItemKeys.Item_Misc_Gold, gold));
             }
         }
 
@@ -168,11 +168,11 @@ namespace AdvancedMod
             return false;
         }
 
-        public static List<int> Choices(int lenght, int targets)
+        public static List<int> Choices(int length, int targets)
         {
             List<int> indexes = new List<int>();
             List<int> choices = new List<int>();
-            for (int i = 0; i < lenght; i++)
+            for (int i = 0; i < length; i++)
             {
                 indexes.Add(i);
             }
@@ -202,16 +202,16 @@ namespace AdvancedMod
                             {
                                 if(item.Key == "S1_Dochi")
                                 {
-                                    List<string> follower = new List<string>();
-                                    follower.Add("B_Dochi");
-                                    follower.Add("B_Armor_P_1");
-                                    (d[item.Key] as Dictionary<string, object>)["Passives"] = follower;
+                                    List<string> passives = new List<string>();
+                                    passives.Add("B_Dochi");
+                                    passives.Add("B_Armor_P_1");
+                                    (d[item.Key] as Dictionary<string, object>)["Passives"] = passives;
                                 }
                                 if(item.Key == "S1_Maid" || item.Key == "S1_Maid_C")
                                 {
-                                    List<string> follower = new List<string>();
-                                    follower.Add("B_Reaper_3");
-                                    (d[item.Key] as Dictionary<string, object>)["Passives"] = follower;
+                                    List<string> passives = new List<string>();
+                                    passives.Add("B_Reaper_3");
+                                    (d[item.Key] as Dictionary<string, object>)["Passives"] = passives;
                                 }
                                 if(item.Key == "S_Butler_0")
                                 {
@@ -222,17 +222,17 @@ namespace AdvancedMod
                                     List<int> plusAct = new List<int>();
                                     plusAct.Add(3);
                                     (d[item.Key] as Dictionary<string, object>)["PlusActCount"] = plusAct;
-                                    List<string> follower = new List<string>();
-                                    follower.Add("B_Control_6_T");
-                                    (d[item.Key] as Dictionary<string, object>)["Passives"] = follower;
+                                    List<string> passives = new List<string>();
+                                    passives.Add("B_Control_6_T");
+                                    (d[item.Key] as Dictionary<string, object>)["Passives"] = passives;
                                     (d[item.Key] as Dictionary<string, object>)["RES_CC"] = -20;
                                 }
                                 if(item.Key == "S3_Pharos_Tanker")
                                 {
-                                    List<string> follower = new List<string>();
-                                    follower.Add("B_EnemyTaunt");
-                                    follower.Add("B_Blade_2");
-                                    (d[item.Key] as Dictionary<string, object>)["Passives"] = follower;
+                                    List<string> passives = new List<string>();
+                                    passives.Add("B_EnemyTaunt");
+                                    passives.Add("B_Blade_2");
+                                    (d[item.Key] as Dictionary<string, object>)["Passives"] = passives;
                                 }
                                 if(item.Key == "S_PharosMage_0")
                                 {
@@ -244,9 +244,9 @@ namespace AdvancedMod
                                 }
                                 if(item.Key == "S2_Pharos_Warrior")
                                 {
-                                    List<string> follower = new List<string>();
-                                    follower.Add("B_Blade_0");
-                                    (d[item.Key] as Dictionary<string, object>)["Passives"] = follower;
+                                    List<string> passives = new List<string>();
+                                    passives.Add("B_Blade_0");
+                                    (d[item.Key] as Dictionary<string, object>)["Passives"] = passives;
                                 }
                                 if(item.Key == "SE_Horse_0_T")
                                 {
@@ -681,8 +681,8 @@ namespace AdvancedMod
                                 {
                                     List<string> enemys = new List<string>() { "FQ_2_0", "FQ_2_1", "FQ_2_2", "FQ_2_3", "FQ_2_4", "FQ_2_5", "FCQ_2_0", "FCQ_2_1" };
                                     (d[item.Key] as Dictionary<string, object>)["FieldEnemy"] = enemys;
-                                    List<string> event1 = new List<string>() { "EQ_2_0", "EQ_2_1", "EQ_2_2", "EQ_2_3", "EQ_2_4", "EQ_2_5", "ECQ_2_0" };
-                                    (d[item.Key] as Dictionary<string, object>)["EventEnemy"] = event1;
+                                    List<string> events = new List<string>() { "EQ_2_0", "EQ_2_1", "EQ_2_2", "EQ_2_3", "EQ_2_4", "EQ_2_5", "ECQ_2_0" };
+                                    (d[item.Key] as Dictionary<string, object>)["EventEnemy"] = events;
                                 }
                                 if(item.Key == "Stage2_1")
                                 {
@@ -693,8 +693,8 @@ namespace AdvancedMod
                                 {
                                     List<string> enemys = new List<string>() { "FQ_5_0", "FQ_5_1", "FQ_5_2", "FQ_5_3", "FQ_5_4", "FCQ_5_0" };
                                     (d[item.Key] as Dictionary<string, object>)["FieldEnemy"] = enemys;
-                                    List<string> event1 = new List<string>() { "EQ_5_0", "EQ_5_1", "EQ_5_2", "ECQ_5_0" };
-                                    (d[item.Key] as Dictionary<string, object>)["EventEnemy"] = event1;
+                                    List<string> events = new List<string>() { "EQ_5_0", "EQ_5_1", "EQ_5_2", "ECQ_5_0" };
+                                    (d[item.Key] as Dictionary<string, object>)["EventEnemy"] = events;
                                 }
 
                             }
@@ -761,20 +761,20 @@ namespace AdvancedMod
                         skills.Add(skill);
                     }
                 }
-                bool flag3 = true;
-                foreach (BattleEnemy enemy2 in __instance.BChar.BattleInfo.EnemyList)
+                bool firstGolem = true;
+                foreach (BattleEnemy enemy in __instance.BChar.BattleInfo.EnemyList)
                 {
-                    if (enemy2.Info.KeyData == "Boss_Golem" & flag3)
+                    if (enemy.Info.KeyData == "Boss_Golem" & firstGolem)
                     {
-                        enemy2.BuffAdd("B_Golem_S_0_C", BattleSystem.instance.DummyChar, false);
-                        flag3 = false;
+                        enemy.BuffAdd("B_Golem_S_0_C", BattleSystem.instance.DummyChar, false);
+                        firstGolem = false;
                     }
-                    if (enemy2.BuffFind("B_Golem_P", false))
+                    if (enemy.BuffFind("B_Golem_P", false))
                     {
-                        if (!(enemy2.BuffReturn("B_Golem_P", false) as P_Golem_0).golemSkillFlag)
+                        if (!(enemy.BuffReturn("B_Golem_P", false) as P_Golem_0).golemSkillFlag)
                         {
-                            BattleSystem.DelayInput(BattleText.InstBattleText_Co(enemy2.MyUIObject.custom.Head.transform.position, ScriptLocalization.CharText_Enemy.Golem_0));
-                            (enemy2.BuffReturn("B_Golem_P", false) as P_Golem_0).golemSkillFlag = true;
+                            BattleSystem.DelayInput(BattleText.InstBattleText_Co(enemy.MyUIObject.custom.Head.transform.position, ScriptLocalization.CharText_Enemy.Golem_0));
+                            (enemy.BuffReturn("B_Golem_P", false) as P_Golem_0).golemSkillFlag = true;
                         }
                         break;
                     }
@@ -991,13 +991,13 @@ namespace AdvancedMod
             {
                 if (ActionCount == 0)
                 {
-                    if (Misc.NumToPer((float)__instance.BChar.GetStat.maxhp, (float)__instance.BChar.HP) <= 70f && __instance.Turn <= 0)
+                    if (Misc.NumToPer(__instance.BChar.GetStat.maxhp, __instance.BChar.HP) <= 70f && __instance.Turn <= 0)
                     {
                         __instance.Turn = 1;
                         __result = __instance.BChar.Skills[0];
                         return false;
                     }
-                    if (Misc.NumToPer((float)__instance.BChar.GetStat.maxhp, (float)__instance.BChar.HP) <= 70f)
+                    if (Misc.NumToPer(__instance.BChar.GetStat.maxhp, __instance.BChar.HP) <= 70f)
                     {
                         __instance.Turn--;
                     }
@@ -1052,16 +1052,16 @@ namespace AdvancedMod
             [HarmonyPrefix]
             private static bool Prefix(B_S3_Boss_Pope_P_0 __instance)
             {
-                bool flag = false;
+                bool balloonAlive = false;
                 foreach (BattleChar battleChar in BattleSystem.instance.EnemyTeam.AliveChars)
                 {
                     if (battleChar.Info.KeyData == "S3_PopeBallon")
                     {
-                        flag = true;
+                        balloonAlive = true;
                         break;
                     }
                 }
-                if (flag)
+                if (balloonAlive)
                 {
                     BattleSystem.DelayInput(BattleText.InstBattleText_Co((__instance.BChar as BattleEnemy).MyUIObject.custom.Head.transform.position, "*滋滋*\n每日防教主小贴士：\n今日你防教主了吗"));
                     return false;
@@ -1081,33 +1081,30 @@ namespace AdvancedMod
                 {
                     return true;
                 }
-                Buff buff = new Buff();
-                buff.FixedUpdate();
+                new Buff().FixedUpdate();
                 if (__instance.MainAI == null)
                 {
                     __instance.MainAI = ((__instance.BChar as BattleEnemy).Ai as Ai_King);
                 }
                 if (__instance.MainAI != null && __instance.MainAI.Phase == 1 && BattleSystem.instance.AllyTeam.Skills.Count != 0)
                 {
-                    bool flag = false;//true means:the sword-rain has spawned
+                    bool swordRainSpawned = false;
                     foreach (Skill skill in BattleSystem.instance.AllyTeam.Skills)
                     {
                         if (skill.ExtendedFind("S4_King_Ex_0", true) != null)
                         {
-                            flag = true;
+                            swordRainSpawned = true;
                         }
                     }
-                    if (!flag)//haven't spawned
+                    if (!swordRainSpawned)
                     {
                         BattleSystem.instance.AllyTeam.Skills[0].ExtendedAdd(Skill_Extended.DataToExtended(GDEItemKeys.SkillExtended_S4_King_Ex_0));
-                        bool flag2 = true;//found no alive king
                         foreach (BattleChar battleChar in BattleSystem.instance.EnemyTeam.AliveChars)
                         {
-                            if (battleChar.Info.KeyData == "S4_King_0" & flag2)
+                            if (battleChar.Info.KeyData == "S4_King_0")
                             {
                                 battleChar.BuffAdd("B_S4_KingWait_C", BattleSystem.instance.DummyChar, false, 500, false, -1, false);
-                                flag2 = false;
-                                break;//only first to found add buff,not second/not false
+                                break;
                             }
                         }
                     }
@@ -1280,17 +1277,17 @@ namespace AdvancedMod
                 {
                     if (BattleSystem.instance.TurnNum == 0)
                     {
-                        List<float> fHps = new List<float>();
+                        List<float> maxHps = new List<float>();
                         foreach (BattleEnemy battleEnemy in BattleSystem.instance.EnemyList)
                         {
                             if (battleEnemy.BuffFind(GDEItemKeys.Buff_P_Guard_LifeShare, false))
                             {
-                                fHps.Add((float)battleEnemy.Info.get_stat.maxhp);
+                                maxHps.Add(battleEnemy.Info.get_stat.maxhp);
                             }
                         }
-                        if (fHps.Count > 0)
+                        if (maxHps.Count > 0)
                         {
-                            int hpLinkMax = (int)fHps.Average();
+                            int hpLinkMax = (int)maxHps.Average();
                             foreach (BattleEnemy battleEnemy in BattleSystem.instance.EnemyList)
                             {
                                 if (battleEnemy.BuffFind(GDEItemKeys.Buff_P_Guard_LifeShare, false))
@@ -1327,7 +1324,7 @@ namespace AdvancedMod
         {
             private static int SanctuaryGolemSpeed(int actionCount, int totalActionNumber)
             {
-                int result = 99;
+                int result;
                 if (actionCount == totalActionNumber)
                 {
                     result = 99;
@@ -1442,8 +1439,7 @@ namespace AdvancedMod
                 __instance.BChar.Info.ForceGetStat();
                 __instance.BChar.Info.Hp += 999;
 
-                sbyte tier = getTier(__instance.BChar.Info.KeyData);
-                switch (tier)
+                switch (getTier(__instance.BChar.Info.KeyData))
                 {
                     case 1:
                         getRewards(___Itemviews, 0, 0, 1, 6, 16, 26, 36, 76, 86, 96, 106, 201, 100);
@@ -1604,14 +1600,14 @@ namespace AdvancedMod
                 if (select.Item.itemkey != GDEItemKeys.Item_Active_LucysNecklace && select.Item.itemkey != GDEItemKeys.Item_Active_LucysNecklace2 && select.Item.itemkey != GDEItemKeys.Item_Active_LucysNecklace3 && select.Item.itemkey != GDEItemKeys.Item_Active_LucysNecklace4 && select.Item.itemkey != GDEItemKeys.Item_Scroll_Scroll_Midas && select.Item.itemkey != GDEItemKeys.Item_Consume_Ilya_PassiveConsume && (!(select.Item is Item_Active) || !(select.Item as Item_Active).Data.Special))
                 {
                     select.Item.MyManager.DelItem(select.Item, 1);
-                    int num = (int)((double)select.Item.Price() * 0.8 / 1.1) + 1;
-                    InventoryManager.Reward(ItemBase.GetItem(GDEItemKeys.Item_Misc_Gold, num));
+                    int gold = (int)(select.Item.Price() * 0.8 / 1.1) + 1;
+                    InventoryManager.Reward(ItemBase.GetItem(GDEItemKeys.Item_Misc_Gold, gold));
                 }
                 DarkTonic.MasterAudio.MasterAudio.PlaySound("Midas", 1f, null, 0f, null, null, false, false);
                 __instance.SelfDestroy();
                 __instance.UseItem.MyManager.DelItem(__instance.UseItem, 1);
                 (__instance.UseItem as Item_Scroll).Debug = true;
-                global::Scrolls.Scroll_UseDefult.ScrollUseEffect(__instance.UseItem.GetName, __instance.UseItem.itemkey);
+                Scrolls.Scroll_UseDefult.ScrollUseEffect(__instance.UseItem.GetName, __instance.UseItem.itemkey);
                 if (FieldSystem.instance != null)
                 {
                     foreach (AllyWindow allyWindow in FieldSystem.instance.PartyWindow)
@@ -1658,27 +1654,27 @@ namespace AdvancedMod
             private static bool Prefix(CampUI __instance, Camp Sc)
             {
                 __instance.MainCampScript = Sc;
-                bool flag = true;
+                bool enforcePending = true;
                 if (!__instance.MainCampScript.Healed)
                 {	
                     __instance.MainCampScript.Healed = true;
                     foreach (Character character in PlayData.TSavedata.Party)
                     {
-                        bool flag2 = false;
+                        bool revived = false;
                         if (character.Incapacitated)
                         {
                             if (advancedLevel.Value <= 6 && advancedLevel.Value >= 0)
                             {
                                 character.Incapacitated = false;
                                 character.Hp = 1;
-                                flag2 = true;
+                                revived = true;
                                 if (SaveManager.NowData.GameOptions.Difficulty == 0)
                                 {
-                                    character.HealHP((int)Misc.PerToNum((float)character.get_stat.maxhp, 18f), true);
+                                    character.HealHP((int)Misc.PerToNum(character.get_stat.maxhp, 18f), true);
                                 }
                                 else if (SaveManager.NowData.GameOptions.Difficulty == 2)
                                 {
-                                    character.HealHP((int)Misc.PerToNum((float)character.get_stat.maxhp, 10f), true);
+                                    character.HealHP((int)Misc.PerToNum(character.get_stat.maxhp, 10f), true);
                                 }
                             }
                             else
@@ -1688,23 +1684,23 @@ namespace AdvancedMod
                         }
                         if (SaveManager.NowData.GameOptions.Difficulty == 2)
                         {
-                                if (!flag2)
+                                if (!revived)
                                 {
-                                    character.HealHP((int)Misc.PerToNum((float)character.get_stat.maxhp, 20f), true);
+                                    character.HealHP((int)Misc.PerToNum(character.get_stat.maxhp, 20f), true);
                                 }
                         }
                         else if (SaveManager.NowData.GameOptions.Difficulty == 1)
                         {
-                            character.HealHP((int)Misc.PerToNum((float)character.get_stat.maxhp, 60f), true);
+                            character.HealHP((int)Misc.PerToNum(character.get_stat.maxhp, 60f), true);
                         }
-                        else if (!flag2)
+                        else if (!revived)
                         {
-                            character.HealHP((int)Misc.PerToNum((float)character.get_stat.maxhp, 35f), true);
+                            character.HealHP((int)Misc.PerToNum(character.get_stat.maxhp, 35f), true);
                         }
-                        if(advancedLevel.Value >= 12 & flag && PlayData.TSavedata.StageNum > 2)
+                        if(advancedLevel.Value >= 12 & enforcePending && PlayData.TSavedata.StageNum > 2)
                         {
                             UIManager.InstantiateActive(UIManager.inst.EnforceUI).GetComponent<UI_Enforce>().Init(true, null, 2);
-                            flag = false;
+                            enforcePending = false;
                         }
                         if (character.Passive != null)
                         {
@@ -1718,33 +1714,33 @@ namespace AdvancedMod
                         {
                             if (itemBase != null)
                             {
-                                IP_CampFire ip_CampFire2 = (itemBase as Item_Equip).ItemScript as IP_CampFire;
-                                if (ip_CampFire2 != null)
+                                IP_CampFire ip_CampFire = (itemBase as Item_Equip).ItemScript as IP_CampFire;
+                                if (ip_CampFire != null)
                                 {
-                                    ip_CampFire2.Camp();
+                                    ip_CampFire.Camp();
                                 }
                             }
                         }
                     }
-                    foreach (ItemBase itemBase3 in PlayData.TSavedata.Inventory)
+                    foreach (ItemBase itemBase in PlayData.TSavedata.Inventory)
                     {
-                        if (itemBase3 is Item_Equip)
+                        if (itemBase is Item_Equip)
                         {
-                            IP_CampFire ip_CampFire3 = (itemBase3 as Item_Equip).ItemScript as IP_CampFire;
-                            if (ip_CampFire3 != null)
+                            IP_CampFire ip_CampFire = (itemBase as Item_Equip).ItemScript as IP_CampFire;
+                            if (ip_CampFire != null)
                             {
-                                ip_CampFire3.Camp();
+                                ip_CampFire.Camp();
                             }
                         }
                     }
                 }
                 if (SaveManager.Difficalty != 2)
                 {
-                    foreach (ItemBase itemBase4 in PartyInventory.InvenM.InventoryItems)
+                    foreach (ItemBase itemBase in PartyInventory.InvenM.InventoryItems)
                     {
-                        if (itemBase4 != null && (itemBase4.itemkey == GDEItemKeys.Item_Active_LucysNecklace || itemBase4.itemkey == GDEItemKeys.Item_Active_LucysNecklace2 || itemBase4.itemkey == GDEItemKeys.Item_Active_LucysNecklace3 || itemBase4.itemkey == GDEItemKeys.Item_Active_LucysNecklace4))
+                        if (itemBase != null && (itemBase.itemkey == GDEItemKeys.Item_Active_LucysNecklace || itemBase.itemkey == GDEItemKeys.Item_Active_LucysNecklace2 || itemBase.itemkey == GDEItemKeys.Item_Active_LucysNecklace3 || itemBase.itemkey == GDEItemKeys.Item_Active_LucysNecklace4))
                         {
-                            (itemBase4 as Item_Active).ChargeNow++;
+                            (itemBase as Item_Active).ChargeNow++;
                         }
                     }
                 }
@@ -1818,12 +1814,12 @@ namespace AdvancedMod
                     if (BattleSystem.instance.TurnNum == 0)
                     {
                         if(exAdvanced.Value && exLevel.Value >= 5 && BattleSystem.instance.FogTurn > 4) BattleSystem.instance.FogTurn--;
-                        int num = BattleSystem.instance.AllyTeam.AliveChars.Count;
-                        if (num == 1)
+                        int allyCount = BattleSystem.instance.AllyTeam.AliveChars.Count;
+                        if (allyCount == 1)
                         {
                             foreach (BattleChar battleChar in BattleSystem.instance.AllyTeam.AliveChars)
                             {
-                                if ((battleChar.Info.GetData as GDECharacterData).Key != "Phoenix" && !battleChar.BuffFind("B_RemialPaint_C", false) && !battleChar.BuffFind("B_RemialPaint", false) && !battleChar.BuffFind("B_Control_4_T", false) && (float)battleChar.HP > (float)battleChar.GetStat.maxhp * 0.4f)
+                                if ((battleChar.Info.GetData as GDECharacterData).Key != "Phoenix" && !battleChar.BuffFind("B_RemialPaint_C", false) && !battleChar.BuffFind("B_RemialPaint", false) && !battleChar.BuffFind("B_Control_4_T", false) && battleChar.HP > battleChar.GetStat.maxhp * 0.4f)
                                 {
                                     battleChar.BuffAdd("B_RemialPaint_C", BattleSystem.instance.DummyChar, false, 0, false, 1, false);
                                 }
@@ -1843,11 +1839,11 @@ namespace AdvancedMod
                                 }
                                 break;
                             case 3: //only two chars
-                                System.Collections.ArrayList num2 = get2num(num);
+                                System.Collections.ArrayList chosen = get2num(allyCount);
                                 int i2 = 0;
                                 foreach (BattleChar battleChar in BattleSystem.instance.AllyTeam.AliveChars)
                                 {
-                                    if (num2.Contains(i2) && !battleChar.BuffFind("B_RemialPaint_C", false) && (battleChar.HP > battleChar.GetStat.maxhp * 0.4f))
+                                    if (chosen.Contains(i2) && !battleChar.BuffFind("B_RemialPaint_C", false) && (battleChar.HP > battleChar.GetStat.maxhp * 0.4f))
                                     {
                                         battleChar.BuffAdd("B_RemialPaint_C", BattleSystem.instance.DummyChar, false, 0, false, 1, false);
                                     }
@@ -2026,30 +2022,30 @@ namespace AdvancedMod
                 }
                 if (BattleSystem.instance != null)
                 {
-                    var flag = true;
+                    var addHealhot = true;
                     if (BattleSystem.instance.BossBattle && PlayData.TSavedata.StageNum <= 1)
                     {
-                        flag = false;
+                        addHealhot = false;
                     }
-                    if (flag)
+                    if (addHealhot)
                     {
-                        var aliveChars = new List<int>();
+                        var withoutHealhot = new List<int>();
                         var i = 0;
                         foreach (BattleChar battleChar in BattleSystem.instance.EnemyTeam.AliveChars)
                         {
                             if (!battleChar.BuffFind("B_Healhot", false))
                             {
-                                aliveChars.Add(i);
+                                withoutHealhot.Add(i);
                             }
                             i++;
                         }
-                        if (aliveChars.Count != 0)
+                        if (withoutHealhot.Count != 0)
                         {
                             var j = 0; 
-                            var tempVal = aliveChars[UnityEngine.Random.Range(0, aliveChars.Count)];
+                            var target = withoutHealhot[UnityEngine.Random.Range(0, withoutHealhot.Count)];
                             foreach (BattleChar battleChar in BattleSystem.instance.EnemyTeam.AliveChars)
                             {
-                                if (j == tempVal)
+                                if (j == target)
                                 {
                                     battleChar.BuffAdd("B_Healhot", BattleSystem.instance.DummyChar, false);
                                     break;
@@ -2091,8 +2087,7 @@ namespace AdvancedMod
                     { 
                         if(BattleSystem.instance.TurnNum >= BattleSystem.instance.FogTurn)
                         {
-                            List<BattleChar> chars = BattleSystem.instance.AllyTeam.AliveChars;
-                            foreach (BattleChar battleChar in chars)
+                            foreach (BattleChar battleChar in BattleSystem.instance.AllyTeam.AliveChars)
                             {
                                 battleChar.BuffAdd("B_S4_Guard_0_0_T", BattleSystem.instance.DummyChar, false);
                             }
