@@ -8,7 +8,7 @@ using Xunit;
 
 namespace AdvancedMod.Tests
 {
-    // Issue 3: a run's start, cursed map tiles, shop prices, the Midas scroll, the campfire and field events.
+    // A run's start, cursed map tiles, shop prices, the Midas scroll, the campfire and field events.
     public class FieldTests
     {
         private const string Data = """

@@ -93,11 +93,11 @@ namespace AdvancedMod.Tests
         [Theory]
         [InlineData(10, 4)]
         [InlineData(5, 5)]
-        public void ChoicesReturnsDistinctIndexesBelowTheLength(int lenght, int targets)
+        public void ChoicesReturnsDistinctIndexesBelowTheLength(int length, int targets)
         {
-            List<int> choices = AdvancedMod.Choices(lenght, targets);
+            List<int> choices = AdvancedMod.Choices(length, targets);
             Assert.Equal(targets, choices.Distinct().Count());
-            Assert.All(choices, c => Assert.InRange(c, 0, lenght - 1));
+            Assert.All(choices, c => Assert.InRange(c, 0, length - 1));
         }
     }
 }
